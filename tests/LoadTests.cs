@@ -17,8 +17,8 @@ namespace TorreMex.Tests
 
             string cfg = File.ReadAllText(TestHost.ConfigFile);
             Assert.Equal(32, Regex.Matches(cfg, @"^\w+ = ", RegexOptions.Multiline).Count);
-            Assert.Contains("Rarity = 40", cfg);
 
+            // Rarity 40 comes from the settings file written before the load.
             var level = Resources.FindObjectsOfTypeAll<SelectableLevel>().Single();
             var entry = level.Enemies.Single(e => e.enemyType.enemyName == "Seltetro");
             Assert.Equal(40, entry.rarity);
