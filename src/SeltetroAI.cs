@@ -421,7 +421,7 @@ namespace TorreMex
             foreach (var p in StartOfRound.Instance.allPlayerScripts)
             {
                 if (p == null || !p.isPlayerControlled || p.isPlayerDead) continue;
-                if (p.isInsideFactory != isOutside) continue;   // same side only
+                if (p.isInsideFactory == isOutside) continue;   // same side only
                 Vector3 ear = p.gameplayCamera != null
                     ? p.gameplayCamera.transform.position
                     : p.transform.position + Vector3.up * 1.5f;
