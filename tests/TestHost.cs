@@ -38,11 +38,12 @@ namespace TorreMex.Tests
         /// <summary>Runs host commands and returns what they printed.</summary>
         public static string Run(params string[] commands) => Capture(() => { foreach (var c in commands) Host.Do(c); });
 
-        /// <summary>Every setting back to its default, then these commands, then a new landing.</summary>
+        /// <summary>Every setting back to its default, then these commands, then a new landing with
+        /// the local player back at the ship.</summary>
         public static string Fresh(params string[] commands)
         {
             foreach (var entry in Chainloader.PluginInfos[Plugin.Guid].Instance.Config.Entries) entry.BoxedValue = entry.DefaultValue;
-            return Run(commands.Append("land").ToArray());
+            return Run(commands.Append("land").Append("go -1 0 -2").ToArray());
         }
     }
 }
