@@ -40,11 +40,11 @@ public static class Host
                 case null: break;
                 case "land": Game.Land(); break;
                 case "wait": Engine.Run(Arg(1, 1f)); break;
-                case "go":
+                case "go" when a.Length == 2 && a[1] == "seltetro":
                     var s = Nearest();
-                    Me.transform.position = a.Length == 2 && a[1] == "seltetro" ? s.transform.position + s.transform.forward * 3f
-                        : new Vector3(Arg(1, 0f), Arg(2, 0f), Arg(3, 0f));
+                    Me.transform.position = s.transform.position + s.transform.forward * 3f;
                     break;
+                case "go": Me.transform.position = new Vector3(Arg(1, 0f), Arg(2, 0f), Arg(3, 0f)); break;
                 case "hit":
                     Nearest().transform.Find("Collision").GetComponent<EnemyAICollisionDetect>().Hit((int)Arg(1, 1f), Vector3.forward, Me, true);
                     break;
@@ -67,7 +67,7 @@ public static class Host
                 default: Console.WriteLine("Commands: land, wait S, go X Y Z, go seltetro, hit [N], pull, spawn N, outside, scan, look, set Section.Key value"); break;
             }
         }
-        catch (Exception e) { Console.WriteLine($"{a[0]}: {e.Message}"); }
+        catch (Exception e) { Console.WriteLine($"{a[0]} failed: {e.Message}"); }
     }
 
     private static SeltetroAI Nearest() =>

@@ -35,13 +35,19 @@ namespace TorreMex.Tests
             return output.ToString();
         }
 
-        /// <summary>Runs host commands and returns what they printed.</summary>
-        public static string Run(params string[] commands) => Capture(() => { foreach (var c in commands) Host.Do(c); });
+        /// <summary>Runs host commands and returns what they printed; a command or a frame that threw fails the test.</summary>
+        public static string Run(params string[] commands)
+        {
+            string output = Capture(() => { foreach (var c in commands) Host.Do(c); });
+            Assert.DoesNotMatch(@" failed: |\[engine\]", output);
+            return output;
+        }
 
-        /// <summary>Every setting back to its default, then these commands, then a new landing with
-        /// the local player back at the ship.</summary>
+        /// <summary>Every setting back to its default and the same random draws, then these commands,
+        /// then a new landing with the local player back at the ship.</summary>
         public static string Fresh(params string[] commands)
         {
+            UnityEngine.Random.InitState(7);
             foreach (var entry in Chainloader.PluginInfos[Plugin.Guid].Instance.Config.Entries) entry.BoxedValue = entry.DefaultValue;
             return Run(commands.Append("land").Append("go -1 0 -2").ToArray());
         }
