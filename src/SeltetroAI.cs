@@ -59,8 +59,7 @@ namespace TorreMex
         public override void Awake()
         {
             base.Awake();
-            // The object cast compares against a real null, bypassing Unity's overloaded equality.
-            if ((object)currentSearch == null)
+            if (currentSearch == null)
                 currentSearch = new AISearchRoutine();
         }
 
@@ -525,7 +524,7 @@ namespace TorreMex
             int samples = pcm.Length / 2;
             var f = new float[samples];
             for (int i = 0; i < samples; i++)
-                f[i] = (short)((pcm[2 * i]) | (pcm[2 * i + 1] << 8)) / 32768f;
+                f[i] = (short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)) / 32768f;
             var clip = AudioClip.Create("SeltetroLine", samples, 1, rate, false);
             clip.SetData(f, 0);
 
