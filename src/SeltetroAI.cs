@@ -100,18 +100,18 @@ namespace TorreMex
             if (!Plugin.DebugLog.Value || Time.time < nextDebugAt) return;
             nextDebugAt = Time.time + 10f;
             float nearest = float.MaxValue;
-            string name = "-";
+            string nearestName = "-";
             foreach (var p in StartOfRound.Instance.allPlayerScripts)
             {
                 if (p == null || !p.isPlayerControlled || p.isPlayerDead) continue;
                 float d = Vector3.Distance(p.transform.position, transform.position);
-                if (d < nearest) { nearest = d; name = p.playerUsername; }
+                if (d < nearest) { nearest = d; nearestName = p.playerUsername; }
             }
             Plugin.Log.LogInfo($"[Debug] pos={transform.position} outside={isOutside} "
                 + $"hp={enemyHP} panic={panicking} ship={arrivedShip} "
                 + $"wandering={wandering} busy={Time.time < busyUntil} "
                 + $"onNavMesh={agent.isOnNavMesh} vel={agent.velocity.magnitude:0.0} "
-                + $"nearestPlayer={name} {nearest:0.0} m, talkIn={Mathf.Max(0, nextTalkAt - Time.time):0}s "
+                + $"nearestPlayer={nearestName} {nearest:0.0} m, talkIn={Mathf.Max(0, nextTalkAt - Time.time):0}s "
                 + $"material={(rend != null && rend.sharedMaterial != null ? rend.sharedMaterial.name : "NONE")}");
         }
        
@@ -522,11 +522,11 @@ namespace TorreMex
             if (voice == null)
                 return;
             int samples = pcm.Length / 2;
-            var f = new float[samples];
+            var data = new float[samples];
             for (int i = 0; i < samples; i++)
-                f[i] = (short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)) / 32768f;
+                data[i] = (short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)) / 32768f;
             var clip = AudioClip.Create("SeltetroLine", samples, 1, rate, false);
-            clip.SetData(f, 0);
+            clip.SetData(data, 0);
 
             // Each line creates a new clip. The previous one is destroyed here and the last one in
             // OnDestroy, so only one exists at a time.
@@ -585,7 +585,7 @@ namespace TorreMex
                 if (stepTimer >= st) { stepTimer -= st; step ^= 1; }
             }
             walking = moving;
-            int face = walking ? 1 + step : 0;
+            int pose = walking ? 1 + step : 0;
 
             // The list is pulled from the children every 2 s instead of each frame.
             if (Time.time > sourcesRefreshAt)
@@ -622,7 +622,7 @@ namespace TorreMex
             float angle = Vector3.SignedAngle(facing, toEar, Vector3.up);
             // Camera within 45 degrees of where he faces gives 0, within 45 degrees of behind
             // gives 1, and the sides give 3 or 2 depending on the sign.
-            int dir = Mathf.Abs(angle) <= 45f ? 0
+            int view = Mathf.Abs(angle) <= 45f ? 0
                     : Mathf.Abs(angle) >= 135f ? 1
                     : (angle > 0f ? 3 : 2);
             // toEar is flat, so the board only turns about the vertical axis and stays upright.
@@ -632,7 +632,7 @@ namespace TorreMex
             if (!Mathf.Approximately(board.localScale.y, h))
                 board.localScale = new Vector3(h, h, h);
 
-            int idx = SpriteBank.Index(dir, face, mouthOpen ? 1 : 0);
+            int idx = SpriteBank.Index(view, pose, mouthOpen ? 1 : 0);
             if (idx != shownIndex)
             {
                 var m = SpriteBank.Get(idx);
