@@ -13,7 +13,7 @@ namespace TorreMex
     {
         private const string VoiceMsg = "TorreMex.Voice";
         private const string TeleportMsg = "TorreMex.Teleport";
-        private const int ChunkSize = 16 * 1024;
+        internal const int ChunkSize = 16 * 1024;
         private const int MaxPcm = 2000000;
 
         private sealed class Pending

@@ -457,9 +457,9 @@ namespace TorreMex
 
             StandStill();
             wandering = false;
-            // Busy time is the clip length, plus 0.05 s per 16384 PCM bytes, plus 1.5 s. A 3 s
-            // clip of 98304 bytes gives 3 + 0.3 + 1.5 = 4.8 s.
-            busyUntil = Time.time + clip.Seconds + clip.Pcm.Length / 16384f * 0.05f + 1.5f;
+            // Busy time is the clip length, plus 0.05 s per Net.ChunkSize (16384) PCM bytes, plus
+            // 1.5 s. A 3 s clip of 98304 bytes gives 3 + 0.3 + 1.5 = 4.8 s.
+            busyUntil = Time.time + clip.Seconds + clip.Pcm.Length * 0.05f / Net.ChunkSize + 1.5f;
             pauseUntil = busyUntil + Random.Range(1f, 3f);
             nextTalkAt = busyUntil + Random.Range(Plugin.CooldownMin.Value,
                 Mathf.Max(Plugin.CooldownMin.Value, Plugin.CooldownMax.Value));

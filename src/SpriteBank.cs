@@ -39,9 +39,9 @@ namespace TorreMex
         public static void LoadTextures(string dir)
         {
             int loaded = 0;
-            for (int v = 0; v < 4; v++)
-                for (int p = 0; p < 3; p++)
-                    for (int m = 0; m < 2; m++)
+            for (int v = 0; v < Views.Length; v++)
+                for (int p = 0; p < Poses.Length; p++)
+                    for (int m = 0; m < Mouths.Length; m++)
                     {
                         string name = Views[v] + "_" + Poses[p] + "_" + Mouths[m] + ".png";
                         string path = FindAsset(dir, name);
@@ -68,7 +68,7 @@ namespace TorreMex
                         Textures[Index(v, p, m)] = tex;
                         loaded++;
                     }
-            Plugin.Log.LogInfo($"Loaded {loaded}/24 sprite frames.");
+            Plugin.Log.LogInfo($"Loaded {loaded}/{Textures.Length} sprite frames.");
         }
 
         /// <summary>
@@ -146,8 +146,8 @@ namespace TorreMex
             if (shader == null) { materialsFailed = true; Plugin.Log.LogError("HDRP/Lit shader not found; Seltetro will be invisible."); return; }
             Plugin.Log.LogInfo(source != null ? "Sprite material cloned from '" + source.name + "'." : "Sprite material built from HDRP/Lit.");
 
-            Material[] built = new Material[24];
-            for (int i = 0; i < 24; i++)
+            Material[] built = new Material[Textures.Length];
+            for (int i = 0; i < Textures.Length; i++)
             {
                 // A clone keeps the source's keywords and passes; a fresh material keeps only the
                 // shader defaults.
