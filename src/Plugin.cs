@@ -237,7 +237,7 @@ namespace TorreMex
 
             // Rarity is read once here. A value of 0 registers him but keeps him out of normal
             // spawning.
-            LethalLib.Modules.Enemies.RegisterEnemy(et, Rarity.Value, Levels.LevelTypes.All, Enemies.SpawnType.Default, null, null);
+            Enemies.RegisterEnemy(et, Rarity.Value, Levels.LevelTypes.All, Enemies.SpawnType.Default, null, null);
         }
     }
 }
