@@ -367,7 +367,7 @@ namespace TorreMex
             if (IsServer)
             {
                 // A new exit means a fresh ship spot and a fresh door timer.
-                shipTargetSet = false;   // new exit, fresh pick
+                shipTargetSet = false;
                 doorStartedAt = Time.time;
             }
         }
@@ -538,7 +538,7 @@ namespace TorreMex
             if (float.IsNaN(yaw)) return;
             talkYaw = yaw;
             // He keeps facing the listener until half a second after the clip ends.
-            talkFaceUntil = Time.time + clip.length + 0.5f;   // faces the listener while he speaks
+            talkFaceUntil = Time.time + clip.length + 0.5f;
         }
 
         private void LateUpdate()
@@ -559,7 +559,7 @@ namespace TorreMex
             lastPos = pos;
             float measured = delta.magnitude / dt;
             // Anything above 20 m/s is a teleport, not walking.
-            if (measured > 20f) measured = 0f;  // teleport
+            if (measured > 20f) measured = 0f;
             // Exponential smoothing that behaves the same at any frame rate. At 60 fps the factor
             // is about 1 - e^-0.167 = 0.15 per frame.
             speed = Mathf.Lerp(speed, measured, 1f - Mathf.Exp(-10f * dt));
