@@ -679,8 +679,9 @@ namespace UnityEngine
         /// <summary>The samples playing now, times volume; zeros when silent.</summary>
         public void GetOutputData(float[] samples, int channel)
         {
-            int at = isPlaying ? (int)((Time.time - startedAt) * clip.frequency) : int.MinValue / 2;
-            for (int i = 0; i < samples.Length; i++) samples[i] = isPlaying ? clip.Sample(at + i) * volume : 0f;
+            bool on = isPlaying;
+            int at = on ? (int)((Time.time - startedAt) * clip.frequency) : 0;
+            for (int i = 0; i < samples.Length; i++) samples[i] = on ? clip.Sample(at + i) * volume : 0f;
         }
     }
 
