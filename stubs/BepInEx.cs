@@ -118,8 +118,9 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             entries.Add(entry);
+            // Setting the value saves the file, so only a default is saved here.
             if (fromFile.TryGetValue(section + "." + key, out var text))
-                try { entry.BoxedValue = entry.Parse(text); }
+                try { entry.BoxedValue = entry.Parse(text); return entry; }
                 catch (FormatException) { }
             Save();
             return entry;
